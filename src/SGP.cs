@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace DynamicMapReservoir
+{
+    /// <summary>
+    /// The three map pools of one server, keyed in Configuration.MapPools by endpoint.
+    /// </summary>
+    class SGP
+    {
+        public List<GameMod> LowPlayerPool { get; set; }
+        public List<GameMod> MediumPlayerPool { get; set; }
+        public List<GameMod> HighPlayerPool { get; set; }
+        /// <summary>
+        /// Not read by the plugin code shown here.
+        /// </summary>
+        public PlayerCountOverride PlayerCountOverrides { get; set; }
+    }
+}
