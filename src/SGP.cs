@@ -10,9 +10,6 @@ namespace DynamicMapReservoir
         public List<GameMod> LowPlayerPool { get; set; }
         public List<GameMod> MediumPlayerPool { get; set; }
         public List<GameMod> HighPlayerPool { get; set; }
-        /// <summary>
-        /// Not read by the plugin code shown here.
-        /// </summary>
         public PlayerCountOverride PlayerCountOverrides { get; set; }
     }
 }

@@ -99,14 +99,18 @@ namespace DynamicMapReservoir
                 s.Logger.WriteInfo($"[{((IPlugin)this).Name}] serverFillLevel is null for {s.EndPoint}!");
                 oldPool = poolLevel.unknown;
             }
+            // A server's PlayerCountOverrides, where set, take the place of the global thresholds.
+            PlayerCountOverride overrides = Config.MapPools[s.EndPoint].PlayerCountOverrides;
+            int medium = overrides?.Medium ?? Config.PlayerCount.Medium;
+            int high = overrides?.High ?? Config.PlayerCount.High;
             // Thresholds are inclusive: with Medium 6, exactly 6 players still gets the small
             // pool.
-            if (playerCount <= Config.PlayerCount.Medium)
+            if (playerCount <= medium)
             {
                 newPool = poolLevel.small;
                 s.Logger.WriteInfo($"[{((IPlugin)this).Name}] New fill lvl is small!");
             }
-            else if (playerCount <= Config.PlayerCount.High)
+            else if (playerCount <= high)
             {
                 newPool = poolLevel.medium;
                 s.Logger.WriteInfo($"[{((IPlugin)this).Name}] New fill lvl is medium!");

@@ -134,6 +134,20 @@ namespace DynamicMapReservoir.Tests
         }
 
         [Fact]
+        public void PlayerCountOverridesReplaceTheGlobalThresholds()
+        {
+            var plugin = Load(json =>
+            {
+                Listed(json);
+                json["MapPools"][EndPoint.ToString()]["PlayerCountOverrides"] = JsonNode.Parse("{\"Medium\":1,\"High\":2}");
+            });
+            var server = NewServer(2);
+            Assert.StartsWith("gametype war map mp_terminal", Rotation(plugin, server));
+            Join(server, EFClient.ClientState.Connected);
+            Assert.Equal("gametype sd map mp_highrise ", Rotation(plugin, server, GameEvent.EventType.Connect));
+        }
+
+        [Fact]
         public void RotationFollowsTheGameFormatAndTheLengthLimit()
         {
             var plugin = Load(Listed);
