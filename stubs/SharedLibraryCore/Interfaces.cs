@@ -30,7 +30,7 @@ namespace SharedLibraryCore.Interfaces
     }
 
     /// <summary>
-    /// Settings that a configuration handler keeps; Generate fills the defaults, Name names the file.
+    /// Settings that a configuration handler keeps; Generate fills the defaults, Name names them.
     /// </summary>
     public interface IBaseConfiguration
     {
