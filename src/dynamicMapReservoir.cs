@@ -220,12 +220,13 @@ namespace DynamicMapReservoir
                 // Seeded from a fresh Guid so that instances created in quick succession get
                 // different sequences.
                 Random rng = new Random(Guid.NewGuid().GetHashCode());
+                // Game types with no maps are left out; a pool with no maps at all gives an empty
+                // rotation.
+                targetMapPool = targetMapPool.Where(gm => gm.Maps.Count > 0).ToList();
                 // Random entries repeat, so the rotation fills right up to maxDvarLength rather
                 // than listing each map once.
-                while(newMaprotation.Length < Config.maxDvarLength)
+                while(targetMapPool.Count > 0 && newMaprotation.Length < Config.maxDvarLength)
                 {
-                    // An empty pool or an empty Maps list throws here, since Next(0, 0) returns 0
-                    // and index 0 is out of range.
                     var rGM = targetMapPool.ElementAt(rng.Next(0, targetMapPool.Count));
                     var rMap = rGM.Maps.ElementAt(rng.Next(0, rGM.Maps.Count));
                     newMaprotation += Config.GetFormat(s.GameName).Replace("{{GameType}}", rGM.ShortName).Replace("{{map}}", rMap);

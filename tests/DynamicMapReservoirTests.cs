@@ -209,6 +209,12 @@ namespace DynamicMapReservoir.Tests
             Assert.Null(Rotation(plugin, server));
             Assert.Null(Rotation(plugin, server, GameEvent.EventType.MapChange));
             Assert.Equal(2, Regex.Matches(console.ToString(), "Can not set new maprotation").Count);
+
+            // Randomized: a game type with no maps is left out, and a pool with none writes nothing.
+            plugin = Load(json => json["MapPools"][EndPoint.ToString()]["LowPlayerPool"] = JsonNode.Parse("[{\"Abbreviation\":\"sd\",\"Maps\":[]},{\"Abbreviation\":\"war\",\"Maps\":[\"mp_rust\"]}]"));
+            Assert.Equal("", Regex.Replace(Rotation(plugin, NewServer(0)), "gametype war map mp_rust( |$)", ""));
+            plugin = Load(json => json["MapPools"][EndPoint.ToString()]["LowPlayerPool"] = JsonNode.Parse("[{\"Abbreviation\":\"sd\",\"Maps\":[]}]"));
+            Assert.Null(Rotation(plugin, NewServer(0)));
         }
     }
 }
