@@ -18,7 +18,7 @@ namespace DynamicMapReservoir
         /// <summary>
         /// Keyed by server endpoint; servers with no entry here are never touched by the plugin.
         /// </summary>
-        public Dictionary<long, SGP> MapPools { get; set; }
+        public Dictionary<long, ServerMapPools> MapPools { get; set; }
         public bool RandomizeRotation { get; set; }
         /// <summary>
         /// When set, the current rotation is reset after writing sv_maprotation so the new pool
@@ -56,9 +56,9 @@ namespace DynamicMapReservoir
             // Leaves room below the dvar limit, since the last appended entry can push the string
             // slightly past this value.
             maxDvarLength = 950; //Configureable only because small rotations can break
-            MapPools = new Dictionary<long, SGP>
+            MapPools = new Dictionary<long, ServerMapPools>
             {
-                {12700128960, new SGP()
+                {12700128960, new ServerMapPools()
                     {
                         LowPlayerPool = new List<GameMod>
                         {

@@ -5,7 +5,7 @@ namespace DynamicMapReservoir
     /// <summary>
     /// The three map pools of one server, keyed in Configuration.MapPools by endpoint.
     /// </summary>
-    class SGP
+    class ServerMapPools
     {
         public List<GameMod> LowPlayerPool { get; set; }
         public List<GameMod> MediumPlayerPool { get; set; }
