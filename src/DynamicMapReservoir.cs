@@ -85,7 +85,7 @@ namespace DynamicMapReservoir
             s.Logger.WriteInfo($"[{((IPlugin)this).Name}] Checking playercount on {s.EndPoint}!");
             // Counting only Connected clients keeps players still joining from shifting the pool
             // early.
-            int playerCount = s.GetClientsAsList().Count(X => X.State.Equals(SharedLibraryCore.Database.Models.EFClient.ClientState.Connected)); //Make sure player is actually authed, not just connecting
+            int playerCount = s.GetClientsAsList().Count(client => client.State.Equals(SharedLibraryCore.Database.Models.EFClient.ClientState.Connected)); //Make sure player is actually authed, not just connecting
             s.Logger.WriteInfo($"[{((IPlugin)this).Name}] Player count is {playerCount} on {s.EndPoint}");
 
             poolLevel newPool;
@@ -169,10 +169,10 @@ namespace DynamicMapReservoir
 
             Config = _configurationHandler.Configuration();
             this.manager = manager;
-            var assemblyVersion = GetType().Assembly;
+            var assembly = GetType().Assembly;
             // Appends the GitHash assembly metadata when present; otherwise the version ends in a
             // bare '+'.
-            string version = assemblyVersion.GetName().Version.ToString() + '+' + assemblyVersion.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attr => attr.Key == "GitHash")?.Value;
+            string version = assembly.GetName().Version.ToString() + '+' + assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attr => attr.Key == "GitHash")?.Value;
             String text = "Loaded " + ((IPlugin)this).Name + " (" + version + ") by " + ((IPlugin)this).Author + " in IW4MAdmin (" + manager.Version + ")!";
             manager.GetLogger(0).WriteVerbose(text);
             return Task.CompletedTask;
@@ -227,9 +227,9 @@ namespace DynamicMapReservoir
                 // than listing each map once.
                 while(targetMapPool.Count > 0 && newMaprotation.Length < Config.maxDvarLength)
                 {
-                    var rGM = targetMapPool.ElementAt(rng.Next(0, targetMapPool.Count));
-                    var rMap = rGM.Maps.ElementAt(rng.Next(0, rGM.Maps.Count));
-                    newMaprotation += Config.GetFormat(s.GameName).Replace("{{GameType}}", rGM.ShortName).Replace("{{map}}", rMap);
+                    var randomGameMod = targetMapPool.ElementAt(rng.Next(0, targetMapPool.Count));
+                    var randomMap = randomGameMod.Maps.ElementAt(rng.Next(0, randomGameMod.Maps.Count));
+                    newMaprotation += Config.GetFormat(s.GameName).Replace("{{GameType}}", randomGameMod.ShortName).Replace("{{map}}", randomMap);
                 }
                 // Removes the trailing separator space left by the format.
                 newMaprotation = newMaprotation.Trim();
